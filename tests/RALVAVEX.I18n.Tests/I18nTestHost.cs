@@ -40,10 +40,7 @@ public sealed class ScriptedAIClient : IAIClient
 
     public Task<AIResult<string>> ChatAsync(List<ChatMessage> messages, AIOptions options)
     {
-        lock (Models)
-        {
-            Models.Add(options.Model);
-        }
+        Models.Add(options.Model);
         var system = messages.Single(m => m.Role == "system").Content;
         var user = messages.Single(m => m.Role == "user").Content;
         return Task.FromResult(new AIResult<string> { Success = true, Data = Reply(system, user) });
