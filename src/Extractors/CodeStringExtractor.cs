@@ -34,6 +34,7 @@ namespace RALVAVEX.I18n.Extractors
         {
             var allItems = new List<LocalizationItem>();
             var scanDirectories = GetScanDirectories();
+            var scanDirectorySet = new HashSet<string>(scanDirectories.Select(d => Path.TrimEndingDirectorySeparator(Path.GetFullPath(d))));
 
             _logger.LogInformation("准备扫描 {Count} 个目录", scanDirectories.Count());
             
@@ -41,6 +42,12 @@ namespace RALVAVEX.I18n.Extractors
             foreach (var directory in scanDirectories)
             {
                 directoryIndex++;
+                // 每个目录都递归扫描，已被另一个扫描目录包含的目录跳过，避免重复提取
+                if (IsInsideScanDirectory(directory, scanDirectorySet))
+                {
+                    _logger.LogDebug("跳过已包含在其他扫描目录中的目录: {Directory}", directory);
+                    continue;
+                }
                 _logger.LogInformation("正在扫描目录 {Index}/{Total}: {Directory}", directoryIndex, scanDirectories.Count(), directory);
                 
                 if (Directory.Exists(directory))
@@ -56,6 +63,22 @@ namespace RALVAVEX.I18n.Extractors
             }
 
             return allItems;
+        }
+
+        /// <summary>
+        /// 判断目录是否位于另一个扫描目录之下
+        /// </summary>
+        private static bool IsInsideScanDirectory(string directory, HashSet<string> scanDirectorySet)
+        {
+            for (var parent = Directory.GetParent(Path.TrimEndingDirectorySeparator(Path.GetFullPath(directory))); parent != null; parent = parent.Parent)
+            {
+                if (scanDirectorySet.Contains(parent.FullName))
+                {
+                    return true;
+                }
+            }
+
+            return false;
         }
 
         /// <summary>

@@ -65,6 +65,11 @@ namespace RALVAVEX.I18n.Models
         public List<string> UpdatedFiles { get; set; } = new List<string>();
 
         /// <summary>
+        /// 各文件新增的条目数
+        /// </summary>
+        public Dictionary<string, int> FileUpdateCounts { get; set; } = new Dictionary<string, int>();
+
+        /// <summary>
         /// 处理的语言列表
         /// </summary>
         public List<string> ProcessedLanguages { get; set; } = new List<string>();

@@ -244,6 +244,7 @@ namespace RALVAVEX.I18n.Processors
             catch (Exception ex)
             {
                 _logger.LogError(ex, "获取枚举信息时发生错误");
+                throw;
             }
 
             return enumInfos;
@@ -374,6 +375,11 @@ namespace RALVAVEX.I18n.Processors
                                 // 获取翻译值
                                 var translatedValue = await GetTranslatedValueAsync(member.Value, language, member.Key);
                                 var duration = DateTime.Now - startTime;
+                                // 翻译失败时不保存，下次运行时重试
+                                if (translatedValue == null)
+                                {
+                                    continue;
+                                }
 
                                 // 添加新条目
                                 newResources[resourceKey] = new ResXDataNode(resourceKey, translatedValue) { Comment = member.Value };
@@ -421,6 +427,7 @@ namespace RALVAVEX.I18n.Processors
                             {
                                 result.ProcessedLanguages.Add(language);
                             }
+                            result.FileUpdateCounts[resourceFilePath] = newResources.Count;
                             _logger.LogInformation("更新语言 {Language} 资源文件: {FilePath}, 新增 {Count} 个条目", 
                                 language, resourceFilePath, newResources.Count);
                         }
@@ -441,7 +448,7 @@ namespace RALVAVEX.I18n.Processors
         /// <summary>
         /// 获取翻译值
         /// </summary>
-        private async Task<string> GetTranslatedValueAsync(string sourceText, string targetLanguage, string memberName)
+        private async Task<string?> GetTranslatedValueAsync(string sourceText, string targetLanguage, string memberName)
         {
             _logger.LogDebug("      开始翻译: \"{Source}\" -> {Language} (成员: {Member})", 
                 sourceText, targetLanguage, memberName);
@@ -490,9 +497,9 @@ namespace RALVAVEX.I18n.Processors
                 {
                     _logger.LogWarning("      AI 翻译失败: {Error}，耗时: {Duration}ms", 
                         response.ErrorMessage, duration.TotalMilliseconds);
-                    // A failed translation also stores the placeholder, so it must be removed from
-                    // the file by hand for the member to be translated again.
-                    return "待翻译";
+                    // A failed translation stores nothing, so the member is translated again on
+                    // the next run.
+                    return null;
                 }
             }
 

@@ -277,8 +277,12 @@ public class LocalizationService : ILocalizationService
                         language, languageIndex, _configuration.SupportedLanguages.Length,
                         (double)currentOperation / totalOperations, currentOperation, totalOperations);
 
-                    // 获取翻译值
+                    // 获取翻译值，翻译失败时不保存，下次运行时重试
                     var translatedValue = await GetTranslatedValueAsync(originalText, language);
+                    if (translatedValue == null)
+                    {
+                        continue;
+                    }
 
                     // 添加到新资源集合
                     newResources[originalText] = translatedValue;
@@ -357,9 +361,11 @@ public class LocalizationService : ILocalizationService
                         if (!result.ProcessedLanguages.Contains(language))
                             result.ProcessedLanguages.Add(language);
 
-                        // Entries written to zh-CN are source text, not translations, so they are
-                        // kept out of TranslatedCount.
-                        if (language != "zh-CN")
+                        result.FileUpdateCounts[resourceFilePath] = result.FileUpdateCounts.GetValueOrDefault(resourceFilePath) + updatedCount;
+
+                        // Entries written to Chinese languages are source text, not translations,
+                        // so they are kept out of TranslatedCount.
+                        if (!LanguageConfig.IsChinese(language))
                             result.TranslatedCount += updatedCount;
 
                         _logger.LogInformation("  ✓ 更新成功: {Count} 个条目，耗时: {Duration}ms",
@@ -387,7 +393,7 @@ public class LocalizationService : ILocalizationService
     /// 获取翻译值 - 集成AI翻译功能
     /// 中文语言直接使用原文，外文使用AI翻译
     /// </summary>
-    private async Task<string> GetTranslatedValueAsync(string sourceText, string targetLanguage)
+    private async Task<string?> GetTranslatedValueAsync(string sourceText, string targetLanguage)
     {
         // 如果目标语言是中文，直接使用原文
         if (LanguageConfig.IsChinese(targetLanguage))
@@ -423,8 +429,8 @@ public class LocalizationService : ILocalizationService
             {
                 _logger.LogWarning("    AI 翻译失败: {Error}，耗时: {Duration}ms",
                     response.ErrorMessage, duration.TotalMilliseconds);
-                // 翻译失败时使用占位符
-                return "待翻译";
+                // 翻译失败时不写入占位符，返回 null
+                return null;
             }
         }
 

@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Logging;
+using RALVAVEX.I18n.Configuration;
 using RALVAVEX.I18n.Interfaces;
 using RALVAVEX.I18n.Models;
 
@@ -93,8 +94,7 @@ public class ReportGenerator : IReportGenerator
         report.Summary["翻译字符串数量"] = result.TranslatedCount;
         report.Summary["更新文件数量"] = result.UpdatedFiles.Count;
         report.Summary["处理语言数量"] = result.ProcessedLanguages.Count;
-        // The mm format drops whole hours, so a run of 1 h 2 min shows as 02:xx.xxx.
-        report.Summary["处理时间"] = result.ProcessingTime.ToString(@"mm\:ss\.fff");
+        report.Summary["处理时间"] = result.ProcessingTime.ToString(@"hh\:mm\:ss\.fff");
         report.Summary["错误数量"] = result.Errors.Count;
         // Any collected error, including a single failed language save, marks the run as partly
         // failed.
@@ -154,9 +154,10 @@ public class ReportGenerator : IReportGenerator
         
         if (result.ExtractedCount > 0)
         {
-            // TranslatedCount counts entries across all non-zh-CN languages, so with several
-            // languages the rate can exceed 100%, e.g. 10 strings into 3 languages gives 300%.
-            var translationRate = (double)result.TranslatedCount / result.ExtractedCount * 100;
+            // TranslatedCount counts entries across all non-Chinese languages, so the rate is
+            // taken over the extracted strings times the translated languages.
+            var targetLanguageCount = Math.Max(1, result.ProcessedLanguages.Count(l => !LanguageConfig.IsChinese(l)));
+            var translationRate = (double)result.TranslatedCount / (result.ExtractedCount * targetLanguageCount) * 100;
             report.Details.Add($"翻译成功率: {translationRate:F1}%");
         }
 
@@ -170,9 +171,7 @@ public class ReportGenerator : IReportGenerator
     {
         foreach (var file in result.UpdatedFiles)
         {
-            // Every file is entered with zero; the per-file count from the save step is not
-            // carried in ScanResult.
-            report.FileUpdates[file] = 0;
+            report.FileUpdates[file] = result.FileUpdateCounts.GetValueOrDefault(file);
         }
     }
 

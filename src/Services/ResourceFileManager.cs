@@ -26,8 +26,8 @@ public class ResourceFileManager : IResourceFileManager
     /// </summary>
     public async Task<Dictionary<string, string>> LoadResourceFileAsync(string filePath)
     {
-        // The caller always gets a dictionary: empty when the file is missing or cannot be read,
-        // never null.
+        // The caller gets an empty dictionary when the file is missing; a file that exists but
+        // cannot be read or parsed throws, so an update never rewrites it with new keys alone.
         var resources = new Dictionary<string, string>();
 
         try
@@ -35,9 +35,8 @@ public class ResourceFileManager : IResourceFileManager
             if (File.Exists(filePath))
             {
                 var json = await File.ReadAllTextAsync(filePath);
-                // Any parse failure or a value that is not a string throws and is caught below, so
-                // the caller gets an empty dictionary. A JSON null literal deserialises to null
-                // and also leaves the result empty.
+                // Any parse failure or a value that is not a string throws and is rethrown below.
+                // A JSON null literal deserialises to null and leaves the result empty.
                 var data = JsonSerializer.Deserialize<Dictionary<string, string>>(json);
                 if (data != null)
                 {
@@ -52,9 +51,8 @@ public class ResourceFileManager : IResourceFileManager
         }
         catch (Exception ex)
         {
-            // Errors are logged and not rethrown, so the result cannot tell an unreadable file
-            // apart from a missing one.
             _logger.LogError(ex, "加载资源文件失败: {FilePath}", filePath);
+            throw;
         }
 
         return resources;
@@ -126,9 +124,11 @@ public class ResourceFileManager : IResourceFileManager
             if (addedCount > 0)
             {
                 // The file is written only when at least one key was added, so an update with
-                // nothing new leaves the file unchanged. The save result is not checked, so the
-                // count is returned even if the write fails.
-                await SaveResourceFileAsync(filePath, existing);
+                // nothing new leaves the file unchanged. A failed write returns 0.
+                if (!await SaveResourceFileAsync(filePath, existing))
+                {
+                    return 0;
+                }
                 _logger.LogInformation("更新资源文件: {FilePath}, 新增 {Count} 个条目", filePath, addedCount);
             }
 
@@ -245,6 +245,7 @@ public class ResourceFileManager : IResourceFileManager
         catch (Exception ex)
         {
             _logger.LogError(ex, "加载 ResX 资源文件为对象失败: {FilePath}", filePath);
+            throw;
         }
 
         return resources;

@@ -195,7 +195,7 @@ namespace RALVAVEX.I18n.Translators
             var feedback = "";
 
             // 循环直到达到合格标准或达到最大改进轮数
-            while (improvementRounds < MaxImprovementRounds)
+            while (improvementRounds <= MaxImprovementRounds)
             {
                 _logger.LogDebug("开始第 {Round} 轮校对", improvementRounds + 1);
 
@@ -223,7 +223,7 @@ namespace RALVAVEX.I18n.Translators
                 }
 
                 // 【关键】检查是否已达最大改进轮数
-                if (improvementRounds >= MaxImprovementRounds - 1)
+                if (improvementRounds >= MaxImprovementRounds)
                 {
                     _logger.LogWarning("已达最大改进轮数，最终评分: {Score}", currentScore);
                     break;

@@ -121,6 +121,36 @@ public class RuleTests
         Assert.Equal(4, english.Count);
     }
 
+    [Fact]
+    public async Task Extraction_ScansANestedScanDirectoryOnce()
+    {
+        await using var host = await I18nTestHost.StartAsync(s => s["ScanDirectories:1"] = Path.Combine(s["ScanDirectories:0"]!, "Sub"));
+        Directory.CreateDirectory(Path.Combine(host.CodeDirectory, "Sub"));
+        host.WriteCode(Path.Combine("Sub", "A.cs"), """L("保存成功");""");
+
+        var items = await host.Resolve<ILocalizationExtractor>().ExtractAsync();
+
+        Assert.Equal("保存成功", Assert.Single(items).Key);
+    }
+
+    [Fact]
+    public async Task MalformedResourceFiles_AreLeftUntouched()
+    {
+        await using var host = await I18nTestHost.StartAsync();
+        Directory.CreateDirectory(host.JsonDirectory);
+        Directory.CreateDirectory(host.ResourceDirectory);
+        var json = Path.Combine(host.JsonDirectory, "CustomStringLocalizer.en-US.json");
+        var resx = Path.Combine(host.ResourceDirectory, "EnumLanguage.en.resx");
+        File.WriteAllText(json, """{ "保存成功": "Saved", "数量": 1 }""");
+        File.WriteAllText(resx, """<root><data name="Enum_TestPayType_Cash"><value>Cash</value></data>""");
+        host.WriteCode("A.cs", """L("删除成功");""");
+
+        await host.Client.GetStringAsync("/api/i18n/all");
+
+        Assert.Equal("""{ "保存成功": "Saved", "数量": 1 }""", File.ReadAllText(json));
+        Assert.Equal("""<root><data name="Enum_TestPayType_Cash"><value>Cash</value></data>""", File.ReadAllText(resx));
+    }
+
     private static async Task<List<LocalizationItem>> ExtractAsync(string code)
     {
         var directory = Directory.CreateTempSubdirectory("ralvavex-extract-").FullName;
