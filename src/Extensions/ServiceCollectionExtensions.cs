@@ -27,7 +27,7 @@ namespace RALVAVEX.I18n.Extensions
             this IServiceCollection services,
             IConfiguration configuration)
         {
-            // ✅ 重要：首先注册 RALVAVEX.AI 服务
+            // 首先注册 RALVAVEX.AI 服务
             services.AddOHLAI(configuration);
 
             // 注册配置

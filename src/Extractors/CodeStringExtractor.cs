@@ -82,7 +82,7 @@ namespace RALVAVEX.I18n.Extractors
         }
 
         /// <summary>
-        /// 获取要扫描的目录列表（真正的动态发现）
+        /// 获取要扫描的目录列表（未配置时动态发现）
         /// </summary>
         private IEnumerable<string> GetScanDirectories()
         {

@@ -161,7 +161,7 @@ public class LocalizationService : ILocalizationService
     #region 私有方法
 
     /// <summary>
-    /// 批量处理所有语言资源文件（优化的批量处理方式）
+    /// 批量处理所有语言资源文件
     /// </summary>
     private async Task ProcessAllLanguageResourcesBatchAsync(List<string> strings, ScanResult result)
     {

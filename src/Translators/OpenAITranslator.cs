@@ -215,14 +215,14 @@ namespace RALVAVEX.I18n.Translators
                 _logger.LogDebug("第 {Round} 轮评分: {Score}分, 反馈: {Feedback}",
                     improvementRounds + 1, currentScore, feedback);
 
-                // 【关键】检查是否达到合格标准
+                // 检查是否达到合格标准
                 if (currentScore >= MinQualityScore && !proofreadResult.NeedsImprovement)
                 {
                     _logger.LogDebug("达到合格标准 (评分: {Score})，结束改进", currentScore);
                     break;
                 }
 
-                // 【关键】检查是否已达最大改进轮数
+                // 检查是否已达最大改进轮数
                 if (improvementRounds >= MaxImprovementRounds)
                 {
                     _logger.LogWarning("已达最大改进轮数，最终评分: {Score}", currentScore);
