@@ -153,19 +153,17 @@ namespace RALVAVEX.I18n.Extractors
 
                 _logger.LogInformation("过滤后剩余 {Count} 个目录", filteredDirectories.Count);
                 
-                var directories = filteredDirectories;
-                
-                foreach (var dir in directories.Take(5)) // 只显示前5个目录
+                foreach (var dir in filteredDirectories.Take(5)) // 只显示前5个目录
                 {
                     _logger.LogInformation("发现目录: {Directory}", dir);
                 }
 
-                if (directories.Count > 5)
+                if (filteredDirectories.Count > 5)
                 {
-                    _logger.LogInformation("... 还有 {Count} 个目录", directories.Count - 5);
+                    _logger.LogInformation("... 还有 {Count} 个目录", filteredDirectories.Count - 5);
                 }
 
-                return directories;
+                return filteredDirectories;
             }
             catch (Exception ex)
             {

@@ -522,7 +522,7 @@ namespace RALVAVEX.I18n.Processors
                 // in different namespaces with the same name would share keys.
                 if (!code.HasValue())
                 {
-                    code = enumType.Name.ToString();
+                    code = enumType.Name;
                 }
                 return code;
             }
