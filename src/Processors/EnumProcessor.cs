@@ -627,14 +627,14 @@ namespace RALVAVEX.I18n.Processors
                 _logger.LogInformation("    开始查找 {AssemblyName} 程序集...", assemblyName);
 
                 // 从当前程序集的位置开始搜索
-                var stepStart = DateTime.Now;
+                var locationStart = DateTime.Now;
                 var currentAssemblyLocation = Assembly.GetExecutingAssembly().Location;
                 var currentDir = Path.GetDirectoryName(currentAssemblyLocation);
-                var step1Duration = DateTime.Now - stepStart;
+                var locationDuration = DateTime.Now - locationStart;
                 
                 _logger.LogInformation("    当前程序集位置: {Location}", currentAssemblyLocation);
                 _logger.LogInformation("    Bin 目录: {BinDirectory}", currentDir);
-                _logger.LogInformation("    获取程序集位置耗时: {Duration}ms", step1Duration.TotalMilliseconds);
+                _logger.LogInformation("    获取程序集位置耗时: {Duration}ms", locationDuration.TotalMilliseconds);
 
                 if (string.IsNullOrEmpty(currentDir))
                 {
@@ -644,17 +644,17 @@ namespace RALVAVEX.I18n.Processors
 
                 // 在当前 bin 目录下查找
                 _logger.LogInformation("    步骤 1: 在当前 bin 目录查找...");
-                var step3Start = DateTime.Now;
+                var binStart = DateTime.Now;
                 // First looks beside this tool's own assembly, which holds when the enum assembly
                 // is copied to the same output folder.
                 var assemblyPath = Path.Combine(currentDir, assemblyName);
-                var exists1 = File.Exists(assemblyPath);
-                var step3Duration = DateTime.Now - step3Start;
+                var existsInBin = File.Exists(assemblyPath);
+                var binDuration = DateTime.Now - binStart;
                 
                 _logger.LogInformation("    检查路径: {Path}, 存在: {Exists}, 耗时: {Duration}ms", 
-                    assemblyPath, exists1, step3Duration.TotalMilliseconds);
+                    assemblyPath, existsInBin, binDuration.TotalMilliseconds);
                 
-                if (exists1)
+                if (existsInBin)
                 {
                     _logger.LogInformation("    ✓ 找到枚举程序集: {AssemblyPath}", assemblyPath);
                     return assemblyPath;
@@ -662,26 +662,26 @@ namespace RALVAVEX.I18n.Processors
 
                 // 在父目录的 bin 目录下查找
                 _logger.LogInformation("    步骤 2: 在父目录的 bin 目录查找...");
-                var step4Start = DateTime.Now;
+                var parentBinStart = DateTime.Now;
                 // Next tries a sibling bin folder one level up from the output directory.
                 var parentBinDir = Path.Combine(Path.GetDirectoryName(currentDir) ?? "", "bin");
-                var exists2 = Directory.Exists(parentBinDir);
-                var step4Duration = DateTime.Now - step4Start;
+                var parentBinExists = Directory.Exists(parentBinDir);
+                var parentBinDuration = DateTime.Now - parentBinStart;
                 
                 _logger.LogInformation("    父 bin 目录: {ParentBin}, 存在: {Exists}, 耗时: {Duration}ms", 
-                    parentBinDir, exists2, step4Duration.TotalMilliseconds);
+                    parentBinDir, parentBinExists, parentBinDuration.TotalMilliseconds);
                 
-                if (exists2)
+                if (parentBinExists)
                 {
-                    var step4bStart = DateTime.Now;
+                    var parentBinFileStart = DateTime.Now;
                     assemblyPath = Path.Combine(parentBinDir, assemblyName);
-                    var exists2b = File.Exists(assemblyPath);
-                    var step4bDuration = DateTime.Now - step4bStart;
+                    var existsInParentBin = File.Exists(assemblyPath);
+                    var parentBinFileDuration = DateTime.Now - parentBinFileStart;
                     
                     _logger.LogInformation("    检查父目录路径: {Path}, 存在: {Exists}, 耗时: {Duration}ms", 
-                        assemblyPath, exists2b, step4bDuration.TotalMilliseconds);
+                        assemblyPath, existsInParentBin, parentBinFileDuration.TotalMilliseconds);
                     
-                    if (exists2b)
+                    if (existsInParentBin)
                     {
                         _logger.LogInformation("    ✓ 在父目录找到枚举程序集: {AssemblyPath}", assemblyPath);
                         return assemblyPath;
@@ -690,25 +690,25 @@ namespace RALVAVEX.I18n.Processors
 
                 // 在解决方案根目录下搜索
                 _logger.LogInformation("    步骤 3: 在解决方案中搜索...");
-                var step5Start = DateTime.Now;
+                var solutionRootStart = DateTime.Now;
                 var solutionRoot = GetSolutionRootDirectory();
-                var step5Duration = DateTime.Now - step5Start;
+                var solutionRootDuration = DateTime.Now - solutionRootStart;
                 
                 _logger.LogInformation("    解决方案根目录: {SolutionRoot}, 获取耗时: {Duration}ms", 
-                    solutionRoot, step5Duration.TotalMilliseconds);
+                    solutionRoot, solutionRootDuration.TotalMilliseconds);
 
                 _logger.LogWarning("    ⚠️ 即将执行全目录搜索，这可能很慢...");
-                var step6Start = DateTime.Now;
+                var searchStart = DateTime.Now;
                 // Last resort scans the whole solution tree; the first hit whose path contains
                 // "bin" anywhere is taken, and file order is not defined, so with several builds
                 // the chosen copy may vary.
                 var foundAssembly = Directory.GetFiles(solutionRoot, assemblyName, SearchOption.AllDirectories)
                     .Where(f => f.Contains("bin"))
                     .FirstOrDefault();
-                var step6Duration = DateTime.Now - step6Start;
+                var searchDuration = DateTime.Now - searchStart;
                 
                 _logger.LogInformation("    全目录搜索完成，耗时: {Duration}ms, 找到文件: {Found}", 
-                    step6Duration.TotalMilliseconds, !string.IsNullOrEmpty(foundAssembly));
+                    searchDuration.TotalMilliseconds, !string.IsNullOrEmpty(foundAssembly));
 
                 if (!string.IsNullOrEmpty(foundAssembly))
                 {
