@@ -109,7 +109,7 @@ namespace RALVAVEX.I18n.Interfaces
         public string Model { get; set; } = "gpt-3.5-turbo";
 
         /// <summary>
-        /// 兼容旧名称
+        /// 备用模型名称，主模型评分低于最低分时使用
         /// </summary>
         public string? OpenAiModel { get; set; }
 
